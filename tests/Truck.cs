@@ -25,6 +25,13 @@ static class Truck
 		return truck;
 	}
 
+	public static VPDieselElectricController2 Running ()
+	{
+		var truck = Build();
+		truck.Engine().sensorWorking = true;
+		return truck;
+	}
+
 	public static void Step (this VehicleBase truck, int steps = 1)
 	{
 		for (var i = 0; i < steps; i++) truck.SendMessage ("FixedUpdate");
@@ -35,7 +42,14 @@ static class Truck
 		truck.data.Set (0, channel, (int)(value * 10000.0f));
 	}
 
+	public static void Kph (this VehicleBase truck, float kph)
+	{
+		truck.speed = kph / 3.6f;
+	}
+
 	public static Engine Engine (this VehicleBase truck) => (Engine)truck.GetInternalObject (typeof (Engine));
+
+	public static ElectricMotor[] Motors (this VehicleBase truck) => new[] { Source<ElectricMotor> (truck.wheels[2]), Source<ElectricMotor> (truck.wheels[4]) };
 
 	// Follows the drivetrain from a wheel to the motor or engine at its end.
 	public static T Source<T> (Block block) where T : Block
