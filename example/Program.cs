@@ -50,14 +50,6 @@ static class Program
 	{
 		var name = words[0];
 
-		if (words.Length == 1)
-		{
-			var method = typeof (VPDieselElectricController2).GetMethod (name, Type.EmptyTypes);
-			if (method == null || !method.IsPublic) return false;
-			method.Invoke (s_truck, null);
-			return true;
-		}
-
 		if (words.Length == 3 && name == "input" && int.TryParse (words[1], out var channel) && channel >= 0
 			&& channel < s_truck.data.Get (0).Length && int.TryParse (words[2], out var value))
 		{
@@ -65,9 +57,7 @@ static class Program
 			return true;
 		}
 
-		if (words.Length != 2) return false;
-
-		if (name == "step")
+		if (words.Length == 2 && name == "step")
 		{
 			if (!int.TryParse (words[1], out var steps) || steps < 0) return false;
 
@@ -77,20 +67,49 @@ static class Program
 			return true;
 		}
 
-		if (name.StartsWith ("engine.")) return SetField (s_truck.Engine(), name.Substring (7), words[1]);
-		if (name.StartsWith ("motors.")) return s_motors.All (m => SetField (m, name.Substring (7), words[1]));
-		return SetField (s_truck, name, words[1]);
+		if (words.Length == 2 && name.StartsWith ("engine.")) return SetField (s_truck.Engine(), name.Substring (7), words[1]);
+		if (words.Length == 2 && name.StartsWith ("motors.")) return s_motors.All (m => SetField (m, name.Substring (7), words[1]));
+		if (words.Length == 2 && typeof (VPDieselElectricController2).GetField (name) != null) return SetField (s_truck, name, words[1]);
+		return Call (name, words.Skip (1).ToArray());
 	}
 
 	static bool SetField (object target, string name, string text)
 	{
 		var field = target.GetType().GetField (name);
-		if (field == null || field.IsInitOnly) return false;
+		if (field == null || field.IsInitOnly || !TryParse (text, field.FieldType, out var value)) return false;
 
+		field.SetValue (target, value);
+		return true;
+	}
+
+	// Calls the controller's public method of that name, and prints what it answers.
+	static bool Call (string name, string[] texts)
+	{
+		var method = typeof (VPDieselElectricController2).GetMethods().FirstOrDefault (m => m.Name == name && m.GetParameters().Length == texts.Length);
+		if (method == null) return false;
+
+		var parameters = method.GetParameters();
+		var values = new object[texts.Length];
+		for (var i = 0; i < texts.Length; i++)
+		{
+			if (!TryParse (texts[i], parameters[i].ParameterType, out values[i])) return false;
+		}
+
+		var result = method.Invoke (s_truck, values);
+		if (method.ReturnType != typeof (void)) Console.WriteLine (result ?? "null");
+		return true;
+	}
+
+	// Numbers, booleans, enums by number, and types by name (Engine, Engine+Settings, Steering+Settings, ...).
+	static bool TryParse (string text, Type type, out object value)
+	{
+		value = null;
 		try
 		{
-			field.SetValue (target, Convert.ChangeType (text, field.FieldType, CultureInfo.InvariantCulture));
-			return true;
+			if (type == typeof (Type)) value = typeof (VehicleBase).Assembly.GetTypes().FirstOrDefault (t => t.FullName.EndsWith ("." + text));
+			else if (type.IsEnum) value = Enum.ToObject (type, int.Parse (text));
+			else value = Convert.ChangeType (text, type, CultureInfo.InvariantCulture);
+			return value != null;
 		}
 		catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
 		{
