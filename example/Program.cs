@@ -4,7 +4,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using VehiclePhysics;
 using VehiclePhysics.Specialized;

@@ -1,5 +1,4 @@
 using System.Linq;
-using UnityEngine;
 using VehiclePhysics;
 using VehiclePhysics.Specialized;
 
@@ -19,8 +18,6 @@ static class Truck
 			if (field.Name != missingWheel) field.SetValue (truck, new VPWheelCollider());
 		}
 
-		VPTelemetry.customData = "";
-		Time.deltaTime = 0.02f;
 		truck.SendMessage ("OnEnable");
 		return truck;
 	}
