@@ -75,7 +75,7 @@ public class PIDController
 
 	float Limit (float value)
 	{
-		return limitedOutput ? Math.Max (minOutput, Math.Min (maxOutput, value)) : value;
+		return limitedOutput ? Mathf.Clamp (value, minOutput, maxOutput) : value;
 	}
 }
 
