@@ -149,7 +149,7 @@ public class VPDieselElectricController2 : VehicleBase
 
 		SetNumberOfWheels (7);
 
-		if (wheelFL == null || wheelFR == null || wheelRL0 == null || wheelRR0 == null || wheelRL1 == null || wheelRR1 == null)
+		if (wheelFL == null || wheelFR == null || wheelRL0 == null || wheelRR0 == null || wheelRL1 == null || wheelRR1 == null || dummyWheel == null)
 		{
 			Debug.LogError ("Missing Wheel Collider(s)");
 			return;
@@ -606,7 +606,7 @@ public class VPDieselElectricController2 : VehicleBase
 		if (m_gearMode == 3 || !m_engine.sensorWorking)
 		{
 			// No traction in neutral or with the engine stopped
-			motorMode = 1;
+			motorMode = 0;
 			throttleInput = 0.0f;
 		}
 

@@ -188,7 +188,7 @@ public class ControllerTests
 		truck.Input (1, 1.0f);
 		truck.Step();
 
-		Assert.All (truck.Motors(), m => Assert.Equal ((1, 0.0f), (m.gearInput, m.throttleInput)));
+		Assert.All (truck.Motors(), m => Assert.Equal ((0, 0.0f), (m.gearInput, m.throttleInput)));
 	}
 
 	//-------------------------------------------------------------------------
