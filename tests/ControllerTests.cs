@@ -10,7 +10,7 @@ using VehiclePhysics.Specialized;
 public class ControllerTests
 {
 	//-------------------------------------------------------------------------
-	// Job 1: set up the truck
+	// Set up the truck
 
 	[Fact]
 	public void SetUpJoinsEachRearPairToItsOwnMotorAndTheDummyWheelToTheEngine ()
@@ -60,7 +60,7 @@ public class ControllerTests
 	}
 
 	//-------------------------------------------------------------------------
-	// Job 2: gear mode, with the guard against changing direction while rolling
+	// Gear mode, with the guard against changing direction while rolling
 
 	[Theory]
 	[InlineData (5, 0.0f, 5)]
@@ -82,7 +82,7 @@ public class ControllerTests
 	}
 
 	//-------------------------------------------------------------------------
-	// Job 3: diesel generator
+	// Diesel generator
 
 	[Fact]
 	public void GeneratorPassesTheThrottleInNeutralAtRestAndAddsItOnlyWhileBodyMoving ()
@@ -145,7 +145,7 @@ public class ControllerTests
 	}
 
 	//-------------------------------------------------------------------------
-	// Job 4: AC motors
+	// AC motors
 
 	[Fact]
 	public void MotorsTakeTheDirectionAndTheThrottle ()
@@ -192,7 +192,7 @@ public class ControllerTests
 	}
 
 	//-------------------------------------------------------------------------
-	// Job 5: throttle lock
+	// Throttle lock
 
 	static VPDieselElectricController2 LockedAt (int gearMode, float kph)
 	{
@@ -261,7 +261,7 @@ public class ControllerTests
 	}
 
 	//-------------------------------------------------------------------------
-	// Job 6: dynamic retarder from the brake pedal
+	// Dynamic retarder from the brake pedal
 
 	[Theory]
 	[InlineData (0.0f)]
@@ -280,7 +280,7 @@ public class ControllerTests
 	}
 
 	//-------------------------------------------------------------------------
-	// Job 7: auto retarder control
+	// Auto retarder control
 
 	[Fact]
 	public void AutoRetarderHoldsItsSpeedWithTheMotorsAndAFrontServiceBrakeShare ()
@@ -348,7 +348,7 @@ public class ControllerTests
 	}
 
 	//-------------------------------------------------------------------------
-	// Job 8: service, load and parking brakes
+	// Service, load and parking brakes
 
 	[Fact]
 	public void ServiceBrakeSplitsHalfToEachFrontWheelAndAQuarterToEachRearWheel ()
@@ -402,7 +402,7 @@ public class ControllerTests
 	}
 
 	//-------------------------------------------------------------------------
-	// Job 9: steering
+	// Steering
 
 	[Fact]
 	public void SteeringTurnsTheFrontWheelsAndIsReported ()
@@ -419,7 +419,7 @@ public class ControllerTests
 	}
 
 	//-------------------------------------------------------------------------
-	// Job 10: bus 1 reports
+	// Bus 1 reports
 
 	[Fact]
 	public void ReportsTheEngineAndMotorsOnBus1 ()
@@ -455,7 +455,7 @@ public class ControllerTests
 	}
 
 	//-------------------------------------------------------------------------
-	// Job 11: telemetry
+	// Telemetry
 
 	[Fact]
 	public void TelemetryWritesTheLinesEveryStepAndTheTextBoxWhenShown ()
@@ -490,7 +490,7 @@ public class ControllerTests
 	}
 
 	//-------------------------------------------------------------------------
-	// Job 12: layout queries
+	// Layout queries
 
 	[Theory]
 	[InlineData (0, -1, 0)]
