@@ -196,29 +196,29 @@ public class VPDieselElectricController2 : VehicleBase
 
 		// Differentials
 
-		Differential dDF = new Differential();
-		Differential dDR = new Differential();
+		Differential differentialL = new Differential();
+		Differential differentialR = new Differential();
 
-		dDF.settings.type = Differential.Type.Viscous;
-		dDR.settings.type = Differential.Type.Viscous;
+		differentialL.settings.type = Differential.Type.Viscous;
+		differentialR.settings.type = Differential.Type.Viscous;
 
-		dDF.settings.powerStiffness = 0.95f;
-		dDR.settings.powerStiffness = 0.95f;
-		dDF.settings.coastStiffness = 0.95f;
-		dDR.settings.coastStiffness = 0.95f;
+		differentialL.settings.powerStiffness = 0.95f;
+		differentialR.settings.powerStiffness = 0.95f;
+		differentialL.settings.coastStiffness = 0.95f;
+		differentialR.settings.coastStiffness = 0.95f;
 
-		dDF.settings.gearRatio = 1.0f;
-		dDR.settings.gearRatio = 1.0f;
+		differentialL.settings.gearRatio = 1.0f;
+		differentialR.settings.gearRatio = 1.0f;
 
-		Block.Connect (wheels[2], dDF, 0);
-		Block.Connect (wheels[3], dDF, 1);
-		Block.Connect (wheels[4], dDR, 0);
-		Block.Connect (wheels[5], dDR, 1);
+		Block.Connect (wheels[2], differentialL, 0);
+		Block.Connect (wheels[3], differentialL, 1);
+		Block.Connect (wheels[4], differentialR, 0);
+		Block.Connect (wheels[5], differentialR, 1);
 
 		// AC Motors and reductors
 
-		Block.Connect (dDF, m_reductionL, m_motorL);
-		Block.Connect (dDR, m_reductionR, m_motorR);
+		Block.Connect (differentialL, m_reductionL, m_motorL);
+		Block.Connect (differentialR, m_reductionR, m_motorR);
 
 		// Steering
 
@@ -283,7 +283,7 @@ public class VPDieselElectricController2 : VehicleBase
 		wheel.mass = wheelCol.mass;
 	}
 
-	void UpdateRearAxle (float steeringRatio, int motorMode, float throttleInput, float retarderInput, float serviceBrakeInput, float arcServiceBrakeInput, bool loadBrake, bool parkingBrake)
+	void UpdateRearAxle (float steeringInput, int motorMode, float throttleInput, float retarderInput, float serviceBrakeInput, float arcServiceBrakeInput, bool loadBrake, bool parkingBrake)
 	{
 		// Normalize inputs and modes
 
@@ -296,17 +296,17 @@ public class VPDieselElectricController2 : VehicleBase
 		m_motorL.throttleInput = throttleInput;
 		m_motorR.throttleInput = throttleInput;
 
-		var arcRatio = MathUtility.FastAbs (speed * 3.6f);
+		var absSpeedKph = MathUtility.FastAbs (speed * 3.6f);
 		// Blends the retarder between the electric motors and the service brakes by ground speed.
-		// At or below serviceBrakeSpeedKph (3.2) ab is 0 and all retarding goes to the service
-		// brakes. At or above combinedBrakeSpeedKph (4) ab is 1 and it is all electric. At 3.6 kph
-		// ab is 0.5.
-		var ab = Mathf.InverseLerp (serviceBrakeSpeedKph, combinedBrakeSpeedKph, arcRatio);
-		var brakePressure = ab * retarderInput * 100.0f;
+		// At or below serviceBrakeSpeedKph (3.2) electricBrakeRatio is 0 and all retarding goes to
+		// the service brakes. At or above combinedBrakeSpeedKph (4) it is 1 and all electric. At
+		// 3.6 kph it is 0.5.
+		var electricBrakeRatio = Mathf.InverseLerp (serviceBrakeSpeedKph, combinedBrakeSpeedKph, absSpeedKph);
+		var brakePressure = electricBrakeRatio * retarderInput * 100.0f;
 		m_motorL.brakePressure = brakePressure;
 		m_motorR.brakePressure = brakePressure;
 
-		serviceBrakeInput = Mathf.Max (retarderInput * (1.0f - ab), serviceBrakeInput); // Regenerative braking has precedence
+		serviceBrakeInput = Mathf.Max (retarderInput * (1.0f - electricBrakeRatio), serviceBrakeInput); // Regenerative braking has precedence
 
 		// Load brake
 
@@ -559,7 +559,7 @@ public class VPDieselElectricController2 : VehicleBase
 		var throttleInput      = Mathf.Clamp01 ((float)input[1] / 10000.0f);
 		var brakePedalInput    = Mathf.Clamp01 ((float)input[2] / 10000.0f);
 		var serviceBrakeInput  = Mathf.Clamp01 ((float)input[4] / 10000.0f);
-		var steeringRatio      = Mathf.Clamp ((float)input[0] / 10000.0f, -1.0f, 1.0f);
+		var steeringInput      = Mathf.Clamp ((float)input[0] / 10000.0f, -1.0f, 1.0f);
 
 		// Gear modes: 1 park, 2 reverse, 3 neutral, 4 and 5 forward. Out-of-range inputs are
 		// clamped into 1..5.
@@ -621,7 +621,7 @@ public class VPDieselElectricController2 : VehicleBase
 
 		// Transmission and brakes
 
-		UpdateRearAxle (steeringRatio, motorMode, throttleInput, retarderInput, serviceBrakeInput, arcServiceBrakeInput, loadBrake, parkingBrake);
+		UpdateRearAxle (steeringInput, motorMode, throttleInput, retarderInput, serviceBrakeInput, arcServiceBrakeInput, loadBrake, parkingBrake);
 
 		// Hydraulic brake ratio for display
 
@@ -631,7 +631,7 @@ public class VPDieselElectricController2 : VehicleBase
 
 		// Steering
 
-		m_steering.steerInput = steeringRatio;
+		m_steering.steerInput = steeringInput;
 		m_steering.DoUpdate();
 
 		// AC Motor transmission reduction ratio
