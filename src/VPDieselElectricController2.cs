@@ -258,7 +258,6 @@ public class VPDieselElectricController2 : VehicleBase
 		
 		data.Set (0, 6, m_gearMode);
 
-		m_parkingBrakeState = 1.0f;
 		m_parkingBrakeState = 0.0f;
 
 		m_throttleLockEnabled = false;
@@ -412,9 +411,7 @@ public class VPDieselElectricController2 : VehicleBase
 		// Small feed-forward that nudges the engine toward the ramped target RPM. With a target of
 		// 1800 and a sensor reading of 1790: (1807.2 - 1790) * 0.02 = 0.344.
 		var increase = Mathf.Clamp01 ((m_engineTargetRpm * 1.004f - m_engine.sensorRpm) * 0.02f);
-		var a1 = Mathf.Clamp01 (increase + throttleInput);
-
-		return a1;
+		return Mathf.Clamp01 (increase + throttleInput);
 	}
 
 	(float retarderOutput, float arcServiceBrakeInput) ComputeDynamicRetarder (int gear, float retarderInput, float throttleInput)
@@ -548,7 +545,7 @@ public class VPDieselElectricController2 : VehicleBase
 
 	protected override void DoUpdateBlocks ()
 	{
-		// Cleared every update; ARC, TL and HBR lines are appended in that order.
+		// Cleared every update; TL, ARC and HBR lines are appended in that order.
 		VPTelemetry.customData = "";
 
 		// Inputs
@@ -556,10 +553,10 @@ public class VPDieselElectricController2 : VehicleBase
 		var input = data.Get (0);
 		var ignitionInput      = input[9];
 		// Inputs are fixed-point integers scaled by 10000, so 10000 means 1.0.
-		var throttleInput      = Mathf.Clamp01 ((float)input[1] / 10000.0f);
-		var brakePedalInput    = Mathf.Clamp01 ((float)input[2] / 10000.0f);
-		var serviceBrakeInput  = Mathf.Clamp01 ((float)input[4] / 10000.0f);
-		var steeringInput      = Mathf.Clamp ((float)input[0] / 10000.0f, -1.0f, 1.0f);
+		var throttleInput      = Mathf.Clamp01 (input[1] / 10000.0f);
+		var brakePedalInput    = Mathf.Clamp01 (input[2] / 10000.0f);
+		var serviceBrakeInput  = Mathf.Clamp01 (input[4] / 10000.0f);
+		var steeringInput      = Mathf.Clamp (input[0] / 10000.0f, -1.0f, 1.0f);
 
 		// Gear modes: 1 park, 2 reverse, 3 neutral, 4 and 5 forward. Out-of-range inputs are
 		// clamped into 1..5.
@@ -667,7 +664,7 @@ public class VPDieselElectricController2 : VehicleBase
 
 		var input = data.Get (0);
 
-		input[6]                            = m_gearMode;
+		input[6] = m_gearMode;
 
 		// AC Motors Mechanical Torque
 
